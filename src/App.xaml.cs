@@ -795,7 +795,7 @@ namespace tray
             // Session unlock: Restore user-visible state based on auth
             if (ncxAuth != null)
             {
-                if (ncxAuth.userStatus == UserStatus.STANDBY)
+                if (ncxAuth.userStatus == UserStatus.LOGGED_OUT)
                 {
                     trayLogger(TrayCommands.LOGLEVEL.NOTICE, "User logged out, show login screen");
                     // Show login screen if user is logged out

@@ -64,4 +64,36 @@ namespace tray.Commands
         STOP_PERSISTENCE = 12,
         MT_REVERSE_METADATA = 13
     }
+
+    /// <summary>
+    /// Message types sent by the service to the tray; each mirrors the ServerMessage of the same
+    /// meaning.
+    /// </summary>
+    public enum MessageType
+    {
+        GATEWAY_STATE = (int)ServerMessage.STATUS,
+        TRAY_COMMAND = (int)ServerMessage.EXECUTE_TRAY_COMMAND,
+        DIAGNOSTIC_DATA = (int)ServerMessage.SEND_DIAGNOSTIC_DATA,
+        DISPLAY_BALLOON_MESSAGE = (int)ServerMessage.DISPLAY_MESSAGE,
+        CONNECT_CLIENT = (int)ServerMessage.REPORT_CONNECTION_INFORMATION,
+        GET_OSQUERY_RESULTS = (int)ServerMessage.OSQUERY_RESPONSE_COMMAND,
+        SET_CONNECTED_IP = (int)ServerMessage.CONNECTED_NCXSG_IP,
+        SERVER_CLOSED_SOCKET = IpcProtocol.IPC_SOCKET_CLOSED
+    }
+
+    /// <summary>
+    /// Message types sent by the tray to the service
+    /// </summary>
+    public enum ClientMessage
+    {
+        NCX_AUTH_CONFIG_IN_JSON,
+        NCX_AUTH_CONFIG_DISCONNECTED,
+        SET_DIAGNOSTIC_DATA,
+        CONNECT_CLIENT,
+        DISCONNECT_CLIENT,
+        LOGOUT_USER,
+        DELETE_LOGS,
+        TRAY_COMMAND_RESPONSE,
+        GET_STATUS
+    }
 }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using tray.Controls;
 using tray.Services;
+using posture_lib;
 
 namespace tray.Commands
 {
@@ -952,7 +953,7 @@ namespace tray.Commands
                         offset += (int)titleLength;  // Start of body string
                         string body = Encoding.UTF8.GetString(data, offset, (int)bodyLength);
                         
-                        OnDisplayMessage?.Invoke(body, title, msgType, timeout);
+                        OnDisplayMessage?.Invoke(title, body, msgType, timeout);
                     }
                     break;
 

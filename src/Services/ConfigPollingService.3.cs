@@ -26,8 +26,8 @@ namespace tray.Services
             ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
                 $"Logout required: {reason}",
                 null,
-                isRetryable: false,
-                isAuthError: true));
+                willRetry: false,
+                requiresLogout: true));
         }
 
         private void ChangeState(ServiceState newState)
