@@ -39,11 +39,8 @@ namespace tray.Services
             }
             catch (HttpRequestException ex)
             {
+                // Network failures and timeouts, once HttpClientManager has used its own retries.
                 throw new TransientErrorException($"Config poll request failed: {ex.Message}", ex);
-            }
-            catch (TimeoutException ex)
-            {
-                throw new TransientErrorException($"Config poll timed out: {ex.Message}", ex);
             }
 
             using (response)
@@ -70,7 +67,7 @@ namespace tray.Services
                     _lastSentConfigJson = configJson;
                     trayLogger(LOGLEVEL.NOTICE, $"ConfigPollingService: Config received (changed: {changed}): {config}");
 
-                    tray.Commands.tray_ipc_client_thread ipcClient = ((App)Application.Current).ipcClient;
+                    var ipcClient = ((App)Application.Current).ipcClient;
                     if (NCXAuth.restartedAsDisconnected)
                     {
                         ipcClient.setConfigDisconnected(configJson);
