@@ -29,6 +29,7 @@ namespace tray.Commands
                 ((App)Application.Current).ipcClient?.connectClient();
             }
             NCXAuth.ncxAuth.connectionStatus = ConnectionStatus.CONNECTED;
+            NCXAuth.restartedAsDisconnected = false;
 
             Application.Current.Dispatcher.Invoke(() =>
             {

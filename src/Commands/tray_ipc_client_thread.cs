@@ -580,7 +580,8 @@ namespace tray.Commands
 
             OnDisplayMessage += (title, body, msgType, timeout) =>
             {
-                TrayCommands.trayLogger(TrayCommands.LOGLEVEL.NOTICE, "OnDisplayMessage Not Implemented.");
+                TrayCommands.trayLogger(TrayCommands.LOGLEVEL.NOTICE, $"OnDisplayMessage: {title}");
+                Application.Current.Dispatcher.Invoke(() => ((MainWindow)Application.Current.MainWindow).tb.ShowNotification(title, body));
             };
         }
 

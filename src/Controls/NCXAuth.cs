@@ -252,6 +252,7 @@ namespace tray.Controls
             App.clearServiceGateways();
             userStatus = UserStatus.LOGGED_OUT;
             connectionStatus = ConnectionStatus.DISCONNECTED;
+            restartedAsDisconnected = false;
         }
 
         private static string Base64Url(byte[] bytes)

@@ -20,9 +20,9 @@ namespace tray.Services
 
         /// <summary>
         /// One GET of the config endpoint. True when a config was sent to the service; false after
-        /// a 401, which asks the coordinator for a token refresh the first time in a round and logs
-        /// out the second time. Transient failures throw TransientErrorException, final ones
-        /// NonRetryableErrorException.
+        /// the first 401 in a round, which asks the coordinator for a token refresh. A second 401
+        /// logs out and throws NonRetryableErrorException, as final failures do; transient failures
+        /// throw TransientErrorException.
         /// </summary>
         private async Task<bool> AttemptConfigPollAsync(int attempt, int maxRetries)
         {
@@ -93,7 +93,7 @@ namespace tray.Services
                     if (refreshAlreadyAttempted)
                     {
                         TriggerLogout("Config poll unauthorized (401) after token refresh");
-                        return false;
+                        throw new NonRetryableErrorException("Config poll unauthorized (401) after token refresh");
                     }
 
                     trayLogger(LOGLEVEL.WARN, "ConfigPollingService: Config poll unauthorized (401), requesting token refresh");
