@@ -513,8 +513,8 @@ namespace tray
             {
                 // Config file found, load previous session if available
                 trayLogger(TrayCommands.LOGLEVEL.NOTICE, "Config file found.");
-                // The file must hold a JSON object. An empty file deserializes to null.
-                netCloudClientJson = JsonConvert.DeserializeObject<tray.Controls.NetCloudClientJson>(File.ReadAllText(netCloudClientJsonPath));
+                // An empty file or a null JSON value deserializes to null, which starts without a session.
+                netCloudClientJson = JsonConvert.DeserializeObject<tray.Controls.NetCloudClientJson>(File.ReadAllText(netCloudClientJsonPath)) ?? new tray.Controls.NetCloudClientJson();
 
                 if (netCloudClientJson.tokens?.access_token != null)
                 {
@@ -1217,7 +1217,7 @@ namespace tray
                     // Cleared because Shutdown runs OnExit, which would otherwise launch a second
                     // copy after the one just started.
                     restartRequested = false;
-                    Application.Current.Shutdown();
+                    Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
                 }
             }
             catch (Exception exception)
@@ -1236,7 +1236,7 @@ namespace tray
                     trayLogger(TrayCommands.LOGLEVEL.FATAL, $"Last-resort restart also failed: {exLastResort.Message}");
                 }
                 restartRequested = false;
-                Application.Current.Shutdown();
+                Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
             }
         }
     }

@@ -17,6 +17,7 @@ namespace tray.Commands
         private readonly int _port;
         private bool _isRunning;
         private readonly object _suspendLock = new object();
+        private readonly object _writeLock = new object();
         private readonly IWebServiceStateCoordinator _coordinator;
         private volatile bool _awaitingServiceRecovery = false;
         private System.Threading.CancellationTokenSource _recoveryTimeoutCts;
@@ -328,7 +329,7 @@ namespace tray.Commands
                                 }
                             });
                             UpdateCommand up = new UpdateCommand();
-                            var upt = new Task(async () =>
+                            var upt = new Task<Task>(async () =>
                             {
                                 TrayCommands.trayLogger(TrayCommands.LOGLEVEL.NOTICE, "Checking for update on reconnect.");
                                 await up.CheckForUpdate();
@@ -336,7 +337,7 @@ namespace tray.Commands
                             upt.Start();
                             // This blocks the command handler until the update check task
                             // finishes, so the popup check below sees the result.
-                            upt.Wait();
+                            upt.Unwrap().Wait();
                             if (NCXAuth.newerClientAvailable)
                             {
                                 Application.Current.Dispatcher.Invoke(() =>
@@ -626,6 +627,8 @@ namespace tray.Commands
                         await ReconnectAsync();
                         continue;
                     }
+                    // A header split across reads is completed before it is parsed.
+                    await _stream.ReadExactlyAsync(header, headerBytesRead, 12 - headerBytesRead);
 
                     uint magic = BitConverter.ToUInt32(header, 0);
                     int messageType = BitConverter.ToInt32(header, 4);
@@ -960,9 +963,9 @@ namespace tray.Commands
 
                 case (int)MessageType.SERVER_CLOSED_SOCKET:
                     TrayCommands.trayLogger(TrayCommands.LOGLEVEL.NOTICE, "Server closed socket, attempting reconnect");
-                    // The reconnect is started on the thread pool, so this handler returns to the
-                    // read loop while ReconnectAsync runs.
-                    _ = Task.Run(ReconnectAsync);
+                    // The read loop waits for the reconnect, so it reads the new stream next and
+                    // starts no second reconnect on the closed one.
+                    ReconnectAsync().Wait();
                     break;
             }
         }
@@ -1031,9 +1034,12 @@ namespace tray.Commands
                 byte[] payloadData = string.IsNullOrEmpty(payload) ? null : CreateStringPayload(payload);
                 byte[] message = CreateMessage(messageType, payloadData);
 
-                // This synchronous write can run from handler threads and the probe thread at the
-                // same time as the async read loop on the same stream.
-                _stream.Write(message, 0, message.Length);
+                // Handler threads and the probe thread send at the same time; the lock keeps each
+                // frame whole on the stream. Writes do not wait on the async read loop.
+                lock (_writeLock)
+                {
+                    _stream.Write(message, 0, message.Length);
+                }
                 return true;
             }
             catch (Exception ex)

@@ -106,7 +106,7 @@ namespace tray.Services
             {
                 config.ncxsg_ha = new string[] { };
             }
-            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            using WindowsIdentity identity = WindowsIdentity.GetCurrent();
             SecurityIdentifier sid = identity.User;
             if (sid != null)
             {

@@ -127,7 +127,8 @@ namespace tray.Services
             
             try
             {
-                // Create linked cancellation token source
+                // Create linked cancellation token source, releasing the one of an earlier start
+                _cancellationTokenSource?.Dispose();
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 
                 trayLogger(LOGLEVEL.NOTICE, "ConfigPollingService: Performing immediate poll on startup");
@@ -280,11 +281,9 @@ namespace tray.Services
                         return true;
                     }
                     
-                    if (attempt > 3)
-                    {
-                        // Max retries reached without success
-                        break;
-                    }
+                    // False without an exception is a 401 that awaits the coordinator's token
+                    // refresh, which polls again: the round ends here.
+                    break;
                 }
                 catch (TransientErrorException)
                 {
@@ -453,11 +452,9 @@ namespace tray.Services
                         return true;
                     }
                     
-                    if (attempt > 3)
-                    {
-                        // Max retries reached without success
-                        break;
-                    }
+                    // False without an exception is a 401 that awaits the coordinator's token
+                    // refresh, which polls again: the round ends here.
+                    break;
                 }
                 catch (TransientErrorException ex)
                 {

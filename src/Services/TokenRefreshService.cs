@@ -109,6 +109,7 @@ namespace tray.Services
             {
                 // Linked to the caller's token. Cancelling either it or this source through
                 // StopAsync ends pending backoff waits and makes later timer ticks return early.
+                _cancellationTokenSource?.Dispose();
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
                 // Initialize token store if needed
@@ -410,7 +411,9 @@ namespace tray.Services
             // Start timer with configured interval (10 minutes default, configurable for testing)
             int intervalMs = (int)_reestablishInterval.TotalMilliseconds;
             // One-shot. The first attempt waits a full interval, and later ticks happen only
-            // through ScheduleNextReestablishTick after a transient failure.
+            // through ScheduleNextReestablishTick after a transient failure. Entering again
+            // replaces the timer of the earlier entry.
+            _reestablishTimer?.Dispose();
             _reestablishTimer = new Timer(OnReestablishTimerCallback, null, intervalMs, Timeout.Infinite);
 
             Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.NOTICE,
@@ -730,10 +733,10 @@ namespace tray.Services
                 var success = await PerformTokenRefreshAsync();
 
                 // Calculate next refresh time and reset the timer, but only if service is still running
-                if (success && _state == ServiceState.Running)
+                if (_state == ServiceState.Running)
                 {
-                    // Only a successful refresh re-arms the one-shot timer; after a failure, no
-                    // further automatic refresh is scheduled from here.
+                    // Every refresh re-arms the one-shot timer while the service runs, so a failure
+                    // that does not log out is tried again; a logout stops the service.
                     TokenSet tokens = App.tokenStore.LoadTokens();
                     if (tokens != null)
                     {

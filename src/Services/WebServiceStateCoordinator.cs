@@ -157,8 +157,15 @@ namespace tray.Services
                 {
                     try
                     {
-                        // StopAllInternalAsync runs without taking _opLock here.
-                        await StopAllInternalAsync().ConfigureAwait(false);
+                        await _opLock.WaitAsync().ConfigureAwait(false);
+                        try
+                        {
+                            await StopAllInternalAsync().ConfigureAwait(false);
+                        }
+                        finally
+                        {
+                            _opLock.Release();
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -323,9 +330,9 @@ namespace tray.Services
             catch (Exception ex)
             {
                 OnErrorOccurred(new ServiceErrorEventArgs($"Failed to start all services: {ex.Message}", ex, false, false, false, false, false, false));
-                // On failure the state returns to Stopped, but a token service already started is
-                // not stopped here.
-                SetState(ServiceState.Stopped);
+                // On failure a service already started is stopped again and the state returns to
+                // Stopped.
+                await StopAllInternalAsync().ConfigureAwait(false);
             }
             finally
             {
@@ -371,11 +378,12 @@ namespace tray.Services
 
         /// <summary>
         /// Caller must hold _opLock. Each service stop is tried separately so one failure does not
-        /// leave the other running; the state ends Stopped either way.
+        /// leave the other running; the state ends Stopped either way. A service started on its
+        /// own is stopped too, though the coordinator state says Stopped.
         /// </summary>
         private async Task StopAllInternalAsync()
         {
-            if (_state == ServiceState.Stopped)
+            if (_state == ServiceState.Stopped && _tokenRefreshService!.State == ServiceState.Stopped && _configPollingService!.State == ServiceState.Stopped)
                 return;
 
             SetState(ServiceState.Stopping);
