@@ -139,28 +139,28 @@ namespace tray.Commands
         {
             switch (state)
             {
-                case 1:
+                case (int)GatewayState.GATEWAY_STANDBY:
                     { return "STANDBY"; }
 
-                case 2:
+                case (int)GatewayState.GATEWAY_INACTIVE:
                     { return "INACTIVE"; }
 
-                case 3:
+                case (int)GatewayState.GATEWAY_ACTIVE:
                     { return "ACTIVE"; }
 
-                case 4:
+                case (int)GatewayState.GATEWAY_REPAIRING:
                     { return "REPAIRING"; }
 
-                case 5:
+                case (int)GatewayState.GATEWAY_IDLED:
                     { return "IDLED"; }
 
-                case 6:
+                case (int)GatewayState.GATEWAY_AWAITING_CONFIG:
                     { return "AWAITING_CONFIG"; }
 
-                case 7:
+                case (int)GatewayState.GATEWAY_SUSPENDED:
                     { return "SUSPENDED"; }
 
-                case 8:
+                case (int)GatewayState.GATEWAY_TERMINATED:
                     { return "TERMINATED"; }
 
                 default:
@@ -192,16 +192,16 @@ namespace tray.Commands
                 // The service has spoken again - any driver error suppression is stale.
                 App.SetDriverErrorOverride(false);
                 // ACTIVE, IDLED and STANDBY drop any resilience override.
-                if (state == 3 || state == 5 ||
-                    state == 1)
+                if (state == (int)GatewayState.GATEWAY_ACTIVE || state == (int)GatewayState.GATEWAY_IDLED ||
+                    state == (int)GatewayState.GATEWAY_STANDBY)
                 {
                     App.SetResilienceAlertOverride(false);
                 }
                 ((App)Application.Current)?.OnPropertyChanged("ConnectionHealthText");
                 // Only ACTIVE, IDLED and STANDBY are saved as the start state and pushed to the
                 // menu. The other states update current_state and the health text only.
-                if (state == 3 || state == 5 ||
-                    state == 1)
+                if (state == (int)GatewayState.GATEWAY_ACTIVE || state == (int)GatewayState.GATEWAY_IDLED ||
+                    state == (int)GatewayState.GATEWAY_STANDBY)
                 {
                     RegistryService.SetStartState(stateString);
                     // Dispatcher.Invoke blocks this thread until the menu update finishes on the
@@ -213,7 +213,7 @@ namespace tray.Commands
                 }
 
                 // Delegate gateway repairing to coordinator (graceful service stop with timeout)
-                if (state == 4)
+                if (state == (int)GatewayState.GATEWAY_REPAIRING)
                 {
                     TrayCommands.trayLogger(TrayCommands.LOGLEVEL.NOTICE, "GATEWAY_REPAIRING: Coordinator handling gateway repairing event.");
                     _ = Task.Run(async () =>
@@ -636,9 +636,9 @@ namespace tray.Commands
 
                     // Frames whose first four bytes differ from the shared marker are skipped
                     // without resynchronising, and the payload they announce stays in the stream,
-                    // so the next header is read from wherever the stream stands. The same
-                    // constant is written by CreateMessage, and the two must stay equal.
-                    if (magic != 1869506932u)
+                    // so the next header is read from wherever the stream stands. CreateMessage
+                    // writes the same marker.
+                    if (magic != IpcProtocol.SIGNATURE)
                     {
                         continue;
                     }
@@ -804,7 +804,7 @@ namespace tray.Commands
                 Action<int> onState = state =>
                 {
                     // STANDBY and AWAITING_CONFIG mean the service lost its config - keep awaiting get_config.
-                    if (state == 1 || state == 6)
+                    if (state == (int)GatewayState.GATEWAY_STANDBY || state == (int)GatewayState.GATEWAY_AWAITING_CONFIG)
                     {
                         TrayCommands.trayLogger(TrayCommands.LOGLEVEL.NOTICE, $"Status probe reported {GatewayStateString(state)} - service actually lost its config (real restart), continuing to await get_config.");
                     }
@@ -977,7 +977,7 @@ namespace tray.Commands
             uint payloadLength = (uint)(payload != null ? payload.Length : 0);
             byte[] message = new byte[12 + payloadLength];
 
-            BitConverter.GetBytes(1869506932u).CopyTo(message, 0);
+            BitConverter.GetBytes(IpcProtocol.SIGNATURE).CopyTo(message, 0);
             BitConverter.GetBytes((int)messageType).CopyTo(message, 4);
             BitConverter.GetBytes(payloadLength).CopyTo(message, 8);
 
