@@ -982,19 +982,18 @@ namespace tray.Services
 
                         // Calculate exponential backoff delay: 2s, 4s, 8s
                         attempt++;
-                        // attempt is raised before this, so the waits are 2, 4 and 8 seconds; the
-                        // value is in seconds and scaled to milliseconds below. With maxRetries 3
-                        // the loop sends at most four requests before the attempt >= maxRetries
-                        // check triggers logout.
-                        int delayMs = (int)Math.Pow(2, attempt);
+                        // attempt is raised before this, so the waits are 2, 4 and 8 seconds.
+                        // With maxRetries 3 the loop sends at most four requests before the
+                        // attempt >= maxRetries check triggers logout.
+                        int delaySeconds = (int)Math.Pow(2, attempt);
 
                         // Wait with exponential backoff
                         Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.NOTICE,
-                            $"Waiting {delayMs} seconds before retry...");
+                            $"Waiting {delaySeconds} seconds before retry...");
                         // Not wrapped in its own try. A cancellation here reaches the
                         // OperationCanceledException handler below, which returns false without
                         // logout.
-                        await Task.Delay(delayMs * 1000, _cancellationTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                        await Task.Delay(delaySeconds * 1000, _cancellationTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
                     }
                 }
                 }
@@ -1046,16 +1045,16 @@ namespace tray.Services
                     // Same 2, 4, 8 second schedule as the 5xx path. Both paths share the attempt
                     // counter, so any mix of 5xx and network errors still stops after four
                     // requests.
-                    int delayMs = (int)Math.Pow(2, attempt);
+                    int delaySeconds = (int)Math.Pow(2, attempt);
 
                     // Wait with exponential backoff
                     Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.NOTICE,
-                        $"Waiting {delayMs} seconds before retry...");
+                        $"Waiting {delaySeconds} seconds before retry...");
                     try
                     {
                         // Cancellation during this wait returns false without logout, the same
                         // outcome as the 5xx wait above.
-                        await Task.Delay(delayMs * 1000, _cancellationTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                        await Task.Delay(delaySeconds * 1000, _cancellationTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException)
                     {
