@@ -292,7 +292,7 @@ namespace tray.Services
                     {
                         var errorMessage = "One-shot config poll failed after 3 retry attempts";
                         trayLogger(LOGLEVEL.ERROR, errorMessage);
-                        ConfigPolled?.Invoke(this, new ConfigPolledEventArgs(errorMessage, (Exception)null));
+                        ConfigPolled?.Invoke(this, new ConfigPolledEventArgs(errorMessage, null));
                         
                         // Trigger logout after max retries
                         TriggerLogout(errorMessage);
@@ -499,18 +499,13 @@ namespace tray.Services
                                                $"Elapsed time: {elapsed.TotalSeconds:F0}s. Entering extended backoff.";
                             
                             trayLogger(LOGLEVEL.WARN, alertMessage);
-                            // Only the fourth boolean is set here, while the termination events
-                            // set only the fifth. That difference is what lets handlers tell the
-                            // alert from termination.
+                            // Only requiresReestablish is set here, while the termination events
+                            // set only configServiceTerminated. That difference is what lets
+                            // handlers tell the alert from termination.
                             ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
                                 alertMessage, 
                                 ex.InnerException, 
-                                false,
-                                false,
-                                false,
-                                true,
-                                false,
-                                false));
+                                requiresReestablish: true));
                         }
                         // else: alert already raised, stay in protected extended backoff loop
                         break;
@@ -596,12 +591,7 @@ namespace tray.Services
                     ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
                         terminateMessage, 
                         null,
-                        false, 
-                        false, 
-                        false, 
-                        false, 
-                        true,
-                        false));
+                        configServiceTerminated: true));
                     
                     // StopAsync cancels the token source and resets the backoff state. If this is
                     // the startup poll, StartAsync then finds the state Stopped and does not
@@ -640,12 +630,7 @@ namespace tray.Services
                     ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
                         terminateMessage, 
                         null,
-                        false, 
-                        false, 
-                        false, 
-                        false, 
-                        true,
-                        false));
+                        configServiceTerminated: true));
                     
                     await StopAsync().ConfigureAwait(false);
                     return false;

@@ -199,7 +199,7 @@ namespace tray.Services
                     ChangeState(ServiceState.Stopped);
                 }
                 ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
-                    "Failed to start token refresh service: " + ex.Message, ex, false, false, false, false, false, false));
+                    "Failed to start token refresh service: " + ex.Message, ex));
                 throw;
             }
         }
@@ -246,7 +246,7 @@ namespace tray.Services
             catch (Exception ex)
             {
                 ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
-                    "Error stopping token refresh service: " + ex.Message, ex, false, false, false, false, false, false));
+                    "Error stopping token refresh service: " + ex.Message, ex));
                 throw;
             }
         }
@@ -507,8 +507,8 @@ namespace tray.Services
                     $"Reestablish Mode timeout: elapsed {elapsed.TotalHours:F1} hours exceeds max duration of {_reestablishMaxDuration.TotalHours:F1} hours");
 
                 // Cleared directly rather than through ExitReestablishModeAsync, so the normal
-                // refresh timer stays paused. Logout is requested through the last
-                // ServiceErrorEventArgs flag, not the fifth flag that TriggerLogout sets.
+                // refresh timer stays paused. Logout is requested through requiresDisconnect,
+                // not the requiresLogout flag that TriggerLogout sets.
                 _isInReestablishMode = false;
                 _reestablishStartTime = null;
                 _reestablishAttemptCount = 0;
@@ -524,7 +524,7 @@ namespace tray.Services
                 // Maximum duration exceeded - give up and log out
                 ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
                     $"Reestablish Mode timeout after {elapsed.TotalHours:F1} hours",
-                    null, false, false, false, false, false, true));
+                    null, requiresDisconnect: true));
 
                 return;
             }
@@ -844,8 +844,8 @@ namespace tray.Services
                 if (tokens == null || string.IsNullOrEmpty(tokens.RefreshToken))
                 {
                     string errorMessage = "No refresh token available";
-                    TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(errorMessage, (Exception)null));
-                    ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(errorMessage, null, false, false, false, false, false, false));
+                    TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(errorMessage, null));
+                    ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(errorMessage, null));
                     return false;
                 }
 
@@ -853,9 +853,9 @@ namespace tray.Services
                 {
                     string retryMessage = $"Retrying token refresh (attempt {attempt}/{maxRetries})";
                     Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.NOTICE, retryMessage);
-                    // Retry notices carry the third flag set, unlike the failure reports, so
-                    // handlers can tell them apart.
-                    ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(retryMessage, null, true, false, false, false, false, false));
+                    // Retry notices carry willRetry, unlike the failure reports, so handlers can
+                    // tell them apart.
+                    ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(retryMessage, null, willRetry: true));
                 }
 
                 var parameters = new System.Collections.Generic.Dictionary<string, string>
@@ -934,9 +934,9 @@ namespace tray.Services
                         // Permanent error (4xx) - server rejected refresh token
                         string errorMessage = $"Token refresh failed with permanent error: {response.StatusCode}";
                         Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.ERROR, errorMessage);
-                        TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(errorMessage, (Exception)null));
+                        TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(errorMessage, null));
                         // This is a significant error that should be reported even in soft alert mode
-                        ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(errorMessage, null, false, false, false, false, false, false));
+                        ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(errorMessage, null));
 
                         // If in Soft Alert Mode, exit soft alert before logout
                         if (_isInSoftAlertMode)
@@ -974,8 +974,8 @@ namespace tray.Services
                         {
                             string retryFailMessage = $"Token refresh failed after {maxRetries} retry attempts";
                             Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.ERROR, retryFailMessage);
-                            TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(retryFailMessage, (Exception)null));
-                            ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(retryFailMessage, null, false, false, false, false, false, false));
+                            TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(retryFailMessage, null));
+                            ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(retryFailMessage, null));
                             TriggerLogout("Token refresh failed after maximum retry attempts");
                             return false;
                         }
@@ -1035,7 +1035,7 @@ namespace tray.Services
                         string networkFail = $"Token refresh failed after {maxRetries} retry attempts due to network errors";
                         Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.ERROR, networkFail);
                         TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(networkFail, httpEx));
-                        ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(networkFail, httpEx, false, false, false, false, false, false));
+                        ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(networkFail, httpEx));
                         TriggerLogout("Token refresh failed after maximum retry attempts due to network errors");
                         return false;
                     }
@@ -1070,7 +1070,7 @@ namespace tray.Services
                     // a response body that cannot be read as a flat string-to-string map.
                     Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.ERROR, errorMessage);
                     TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(errorMessage, ex));
-                    ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(errorMessage, ex, false, false, false, false, false, false));
+                    ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(errorMessage, ex));
                     return false;
                 }
             }
@@ -1085,13 +1085,13 @@ namespace tray.Services
         /// <param name="reason">Reason for logout.</param>
         private void TriggerLogout(string reason)
         {
-            // Logout is signalled only through ErrorOccurred with the fifth flag set; this class
+            // Logout is signalled only through ErrorOccurred with requiresLogout set; this class
             // does not clear the token store itself.
             Commands.TrayCommands.trayLogger(Commands.TrayCommands.LOGLEVEL.ERROR, "Triggering logout: " + reason);
 
-            // Raise ErrorOccurred with IsLogoutRequired flag to trigger logout
+            // Raise ErrorOccurred with RequiresLogout to trigger logout
             ErrorOccurred?.Invoke(this, new ServiceErrorEventArgs(
-                "Logout required: " + reason, null, false, false, true, false, false, false));
+                "Logout required: " + reason, null, requiresLogout: true));
         }
 
         /// <summary>

@@ -329,7 +329,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to start all services: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to start all services: {ex.Message}", ex));
                 // On failure a service already started is stopped again and the state returns to
                 // Stopped.
                 await StopAllInternalAsync().ConfigureAwait(false);
@@ -397,7 +397,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Error stopping TokenRefreshService: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Error stopping TokenRefreshService: {ex.Message}", ex));
             }
 
             try
@@ -406,7 +406,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Error stopping ConfigPollingService: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Error stopping ConfigPollingService: {ex.Message}", ex));
             }
 
             SetState(ServiceState.Stopped);
@@ -425,7 +425,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to start TokenRefreshService: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to start TokenRefreshService: {ex.Message}", ex));
             }
             finally
             {
@@ -446,7 +446,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to stop TokenRefreshService: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to stop TokenRefreshService: {ex.Message}", ex));
             }
             finally
             {
@@ -467,7 +467,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to start ConfigPollingService: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to start ConfigPollingService: {ex.Message}", ex));
             }
             finally
             {
@@ -488,7 +488,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to stop ConfigPollingService: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Failed to stop ConfigPollingService: {ex.Message}", ex));
             }
             finally
             {
@@ -578,7 +578,7 @@ namespace tray.Services
                 var success = await _tokenRefreshService.RefreshNowAsync().ConfigureAwait(false);
                 if (!success)
                 {
-                    OnErrorOccurred(new ServiceErrorEventArgs("Token refresh failed during startup. Stopping services.", null, false, false, false, false, false, false));
+                    OnErrorOccurred(new ServiceErrorEventArgs("Token refresh failed during startup. Stopping services.", null));
                     try
                     {
                         await _tokenRefreshService.StopAsync().ConfigureAwait(false);
@@ -596,7 +596,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"Error during service startup: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"Error during service startup: {ex.Message}", ex));
                 try
                 {
                     await _tokenRefreshService!.StopAsync().ConfigureAwait(false);
@@ -632,7 +632,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"On-demand config poll failed: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"On-demand config poll failed: {ex.Message}", ex));
                 return false;
             }
             finally
@@ -651,7 +651,7 @@ namespace tray.Services
             }
             catch (Exception ex)
             {
-                OnErrorOccurred(new ServiceErrorEventArgs($"One-shot config poll failed: {ex.Message}", ex, false, false, false, false, false, false));
+                OnErrorOccurred(new ServiceErrorEventArgs($"One-shot config poll failed: {ex.Message}", ex));
                 return false;
             }
             finally
