@@ -22,12 +22,10 @@ namespace tray
 
         public void SetErrorMessageText(String message)
         {
-            // A null message throws here.
-            int numChars = message.Count();
-
-            // Past 256 characters the text is capped at 700 wide so it wraps; shorter text stays
-            // unwrapped because SizeToContent lets the window grow to its width.
-            if (numChars > 256)
+            // A null message throws here. Past 256 characters the text is capped at 700 wide so
+            // it wraps; shorter text stays unwrapped because SizeToContent lets the window grow
+            // to its width.
+            if (message.Count() > 256)
             {
                 ErrorMessageTextBox.MaxWidth = 700;
                 ErrorMessageTextBox.Text = message;

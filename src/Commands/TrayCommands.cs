@@ -59,11 +59,9 @@ namespace tray.Commands
         {
             return System.Threading.Tasks.Task.Run(() =>
             {
-                NCXAuth ncxAuth = NCXAuth.ncxAuth;
-
                 // A null ncxAuth leaves isSuccess null, which fails the SUCCESS check below, so
                 // the window stays as it was.
-                AuthenticationStatus? isSuccess = ncxAuth?.Logout();
+                AuthenticationStatus? isSuccess = NCXAuth.ncxAuth?.Logout();
                 
                 Application.Current.Dispatcher.Invoke(() =>
                 {

@@ -63,8 +63,7 @@ namespace tray.Services
                 // never changes the stored endpoint.
                 if (configData.data.attributes.posture_config.posture_response_url != null)
                 {
-                    AccountsOrigin accountsOrigin = App.netCloudClientJson.accountsOrigin;
-                    accountsOrigin.posture_response_endpoint = configData.data.attributes.posture_config.posture_response_url.ToString();
+                    App.netCloudClientJson.accountsOrigin.posture_response_endpoint = configData.data.attributes.posture_config.posture_response_url.ToString();
                 }
             }
             else
@@ -123,10 +122,9 @@ namespace tray.Services
 
                 // Extract download_url from current_version_info
                 tray.Controls.NCXAuth.downloadUrl = configData.data.attributes.current_version_info.download_url;
-                tray.Commands.UpdateCommand checker = new tray.Commands.UpdateCommand();
                 // The update check runs while parsing, so this method does not return until that
                 // check has finished.
-                await checker.CheckForUpdate();
+                await new tray.Commands.UpdateCommand().CheckForUpdate();
                 if (NCXAuth.newerClientAvailable)
                 {
                     NCXAuth.ncxAuth?.authPage?.DisplayUpdate();

@@ -36,11 +36,7 @@ namespace tray.Services
         /// </summary>
         private HttpClient CreateHttpClient()
         {
-            HttpClientHandler handler = new HttpClientHandler();
-
-            HttpClient httpClient = new HttpClient(handler) { DefaultRequestHeaders = { ConnectionClose = true } };
-
-            return httpClient;
+            return new HttpClient(new HttpClientHandler()) { DefaultRequestHeaders = { ConnectionClose = true } };
         }
 
         /// <summary>
