@@ -15,7 +15,7 @@ namespace tray.Services
         /// <summary>
         /// Gets the user-specific application data directory for configuration files
         /// </summary>
-        /// <returns>Path to %LocalAppData%\Cradlepoint\NetCloudClient</returns>
+        /// <returns>Path to %LocalAppData%\Nordaria\NetCloudClient</returns>
         public static string GetUserConfigDirectory()
         {
             return Path.Combine(
